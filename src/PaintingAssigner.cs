@@ -441,4 +441,16 @@ namespace CustomPaintings
             public float Aspect;
         }
     }
+
+    // The game's CanvasAssigner has just given its frame an artwork: the frame is registered so it is dealt the same way everywhere.
+    [HarmonyPatch(typeof(CanvasAssigner), "Start")]
+    internal static class CanvasAssignerPatch
+    {
+        private static void Postfix(CanvasAssigner __instance)
+        {
+            foreach (Renderer renderer in __instance.GetComponentsInChildren<Renderer>())
+                if (renderer.sharedMaterials.Any(m => m && PaintingAssigner.IsArtwork(m.mainTexture)))
+                    PaintingAssigner.Register(renderer);
+        }
+    }
 }
