@@ -37,8 +37,8 @@ namespace UnityEngine
                 gameObject.Components.ForEach(Destroy);
         }
 
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            _live.OfType<T>().Where(o => includeInactive || !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
+        // The host switches nothing off, so every object is active.
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => _live.OfType<T>().ToArray();
 
         // Unity's null check: false for null and for destroyed objects.
         public static implicit operator bool(Object obj) => obj is object && !obj._destroyed;
@@ -47,7 +47,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
-        private bool _active = true;
 
         public GameObject(string name)
         {
@@ -56,8 +55,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public bool activeInHierarchy => _active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _active = value;
+        public bool activeInHierarchy => true;
 
         // Awake runs at once, as in Unity.
         public T AddComponent<T>() where T : Component, new()
