@@ -49,11 +49,11 @@ namespace Tests
             Game.Fresh(("late.png", Game.Picture(100, 100, 200)));
             Host.BuildLevel("Level - Manor");
             Host.Frames(60);
-            Material late = Host.Painting("late", new Vector3(9f, 1f, 0f), new Vector3(1f, 1f, 0.02f), Host.Surface("painting late", "_MainTex", new Texture2D(8, 8) { name = "A late canvas" })).sharedMaterials[0];
+            Host.Painting("late", new Vector3(9f, 1f, 0f), new Vector3(1f, 1f, 0.02f), Host.Surface("painting late", "_MainTex", new Texture2D(8, 8) { name = "A late canvas" }));
             Host.Frames(60);
-            Assert.Equal("A late canvas", late.mainTexture.name);
+            Assert.Equal("A late canvas", Slots("late")[0].mainTexture.name);
             Host.Frames(90);
-            Assert.StartsWith("CustomPainting_", Host.Paintings.Single(r => r.name == "late").sharedMaterials[0].mainTexture.name);
+            Assert.StartsWith("CustomPainting_", Slots("late")[0].mainTexture.name);
         }
     }
 }
