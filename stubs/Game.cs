@@ -3,8 +3,6 @@
  * and CanvasAssigner, which gives each painting frame a random built-in artwork, so each machine
  * picks differently.
  */
-using System;
-using System.Linq;
 using UnityEngine;
 
 public class GameManager : MonoBehaviour
